@@ -1,0 +1,143 @@
+using System;
+using System.IO;
+using System.Text;
+
+namespace AYPlayer
+{
+    class FileVTX
+    {
+        public bool read(ref BinaryReader br, ref byte[] output, ref MusicInfo minfo)
+        {
+
+            minfo.clear();
+            try
+            {
+                int fileSize = (int)br.BaseStream.Length;
+                minfo.chiptype = (uint)br.ReadUInt16();
+                if ((minfo.chiptype != 0x594D) && (minfo.chiptype != 0x4D59) && //AY Or YM
+                        (minfo.chiptype != 0x7961) && (minfo.chiptype != 0x6D79))    //ay Or ym
+                {
+                    minfo.error_string = "Wrong VTX file!";
+                    br.Close();
+                    return (false);
+                }
+                minfo.stereo = (Byte)br.ReadByte(); //Stereo
+                minfo.stereo &= 7;
+                UInt16 loopframe = (UInt16)br.ReadUInt16(); //Loop
+                minfo.loopFrame = loopframe;
+                minfo.freq = br.ReadUInt32(); //Clock
+                minfo.frate = (Byte)br.ReadByte(); //Frame Rate
+                if ((minfo.chiptype == 0x7961) || (minfo.chiptype == 0x6D79))    //ay Or ym
+                    minfo.year = (UInt16)br.ReadUInt16();
+                UInt32 dataFileSize = (UInt32)br.ReadUInt32(); //DataFileSize
+                if (dataFileSize / 14 > int.MaxValue / 16)
+                {
+                    minfo.error_string = "Wrong VTX file!";
+                    br.Close();
+                    return (false);
+                }
+                ASCIIEncoding asciiEnc = new ASCIIEncoding();
+                minfo.Title = ReadNullTerminationString(br, asciiEnc);
+                minfo.Artist = ReadNullTerminationString(br, asciiEnc);
+                if ((minfo.chiptype == 0x7961) || (minfo.chiptype == 0x6D79))
+                {
+                    minfo.Prog = ReadNullTerminationString(br, asciiEnc);
+                    minfo.Editor = ReadNullTerminationString(br, asciiEnc);
+                    minfo.Comments = ReadNullTerminationString(br, asciiEnc);
+                }
+
+                int dataSize = (int)(fileSize - br.BaseStream.Position);
+                byte[] frames = new Byte[dataSize];
+                frames = br.ReadBytes(dataSize);
+                br.Close();
+
+                minfo.frameCount = (int)dataFileSize / 14;
+                output = new byte[dataFileSize];
+
+                LZH lzh = new LZH();
+                if (!lzh.LzUnpack(ref frames, 0x000, dataSize, ref output, (int)dataFileSize))
+                {
+                    minfo.error_string = "Sorry, but song data unpacked incorrectly!";
+                }
+                MemoryStream mem = new MemoryStream(output);
+                output = ReadAllFrames(mem, minfo.frameCount, 14);
+                mem.Close();
+            }
+            catch (IOException)
+            {
+                minfo.error_string = "I/O Error!";
+                return (false);
+            }
+
+            return (true);
+        }
+
+        public bool write(ref BinaryWriter bw, ref byte[] output, ref MusicInfo minfo)
+        {
+            return (true);
+        }
+
+
+        private byte[] ReadAllFrames(MemoryStream reader, int frameCount, int framesize)
+        {
+            var len = 16 * frameCount;
+            var frames = len / 16;
+            var tmp = new byte[len];
+            var lframes = new byte[len];
+
+            tmp = reader.ReadBytes(reader.Position, len);
+            for (var i = 0; i < framesize; i++)
+            {
+                var i2 = frames * i;
+                for (var j = 0; j < frames; j++)
+                {
+                    var b = tmp[j + i2];
+                    lframes[16 * j + i] = b;
+                }
+            }
+            return lframes;
+        }
+
+        static UInt32 SwapByteOrder(UInt32 valueToSwap)
+        {
+            uint value = valueToSwap;
+            uint new_value = ((0x000000ff & (value >> 24)) |
+                              (0x0000ff00 & (value >> 8)) |
+                              (0x00ff0000 & (value << 8)) |
+                              (0xff000000 & (value << 24)));
+            return new_value;
+        }
+
+        static UInt16 SwapByteOrder(UInt16 valueToSwap)
+        {
+            UInt16 value = valueToSwap;
+            int new_value = ((0x00ff & (value >> 8)) |
+                              (0xff00 & (value << 8)));
+            return (UInt16)(new_value);
+        }
+
+        private static String ReadNullTerminationString(BinaryReader reader, Encoding encoding)
+        {
+            byte[] b = new byte[1];
+            var builder = new StringBuilder();
+
+            while (((b[0] = reader.ReadByte()) > 0) && (reader.BaseStream.Position < reader.BaseStream.Length))
+            {
+                builder.Append(encoding.GetString(b));
+            }
+            return builder.ToString();
+        }
+        private static String ReadNullTerminationString(MemoryStream reader, Encoding encoding)
+        {
+            byte[] b = new byte[1];
+            var builder = new StringBuilder();
+
+            while (((b[0] = (Byte)reader.ReadByte()) > 0) && (reader.Position < reader.Length))
+            {
+                builder.Append(encoding.GetString(b));
+            }
+
+            return builder.ToString();
+        }
+    }
+}
