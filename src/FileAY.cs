@@ -465,4 +465,12 @@ namespace AYPlayer
         public ushort Code, Leng;
         public short Offs;
     }
+
+    public struct TSongPoints
+    {
+        public byte HReg, LReg;
+        public ushort Stack, Init, Inter;
+        public int NumOfBlocks;
+        public List<offsets> of;
+    }
 }

@@ -3,6 +3,41 @@ using System.IO;
 
 namespace AYPlayer
 {
+    /// <summary>
+    /// Per-channel state for the FLS interpreter. A Sample_Tik_Counter below 0 means the sample
+    /// has stopped.
+    /// </summary>
+    internal struct FLS_Channel_Parameters
+    {
+        public ushort Address_In_Pattern;
+
+        public ushort SamplePointer;
+
+        public ushort OrnamentPointer;
+
+        public byte Note;
+
+        public byte Position_In_Sample;
+
+        public byte Loop_Sample_Position;
+
+        public byte Sample_Length;
+
+        public int Sample_Tik_Counter;
+
+        public bool Ornament_Enabled;
+
+        public bool Envelope_Enabled;
+
+        public byte Number_Of_Notes_To_Skip;
+
+        public int Note_Skip_Counter;
+
+        public byte Amplitude;
+
+        public ushort Ton;
+    }
+
     internal class FileFLS
     {
         private static byte[] regz = null;
@@ -189,6 +224,9 @@ namespace AYPlayer
             FLS_Channel_Parameters Channel_A = default(FLS_Channel_Parameters);
             FLS_Channel_Parameters Channel_B = default(FLS_Channel_Parameters);
             FLS_Channel_Parameters Channel_C = default(FLS_Channel_Parameters);
+            Channel_A.Sample_Tik_Counter = -1;
+            Channel_B.Sample_Tik_Counter = -1;
+            Channel_C.Sample_Tik_Counter = -1;
             FileFLS.regz = new byte[16];
             minfo.clear();
             try

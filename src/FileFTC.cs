@@ -5,6 +5,72 @@ using System.Text.RegularExpressions;
 
 namespace AYPlayer
 {
+    /// <summary>
+    /// Per-channel state for the FTC interpreter.
+    /// </summary>
+    internal struct FTC_Channel_Parameters
+    {
+        public ushort Address_In_Pattern;
+
+        public ushort SamplePointer;
+
+        public ushort OrnamentPointer;
+
+        public byte Loop_Sample_Position;
+
+        public byte Sample_Length;
+
+        public byte Position_In_Sample;
+
+        public byte Loop_Ornament_Position;
+
+        public byte Ornament_Length;
+
+        public byte Position_In_Ornament;
+
+        public bool Sample_Enabled;
+
+        public bool Envelope_Enabled;
+
+        public ushort Envelope;
+
+        public byte Volume;
+
+        public sbyte Volume_Slide;
+
+        public byte Noise;
+
+        public byte Noise_Accumulator;
+
+        public byte Sample_Noise_Accumulator;
+
+        public byte Note_Accumulator;
+
+        public ushort Ton_Accumulator;
+
+        public ushort Envelope_Accumulator;
+
+        public ushort Addition_To_Ton;
+
+        public int Current_Ton_Sliding;
+
+        public int Ton_Slide_Step;
+
+        public byte Ton_Slide_Step1;
+
+        public int Ton_Slide_Direction;
+
+        public byte Note;
+
+        public byte Previous_Note;
+
+        public int Note_Skip_Counter;
+
+        public byte Amplitude;
+
+        public ushort Ton;
+    }
+
     internal class FileFTC
     {
         private void FTC_PatternInterpreter(ref FTC_Channel_Parameters chan)
@@ -203,7 +269,7 @@ namespace AYPlayer
                         chan.Volume_Slide = 15;
                     }
                 }
-                sampleValue = (byte)((int)chan.Volume_Slide + (int)value & 15);
+                sampleValue = (byte)((int)chan.Volume_Slide + ((int)value & 15));
                 if ((sbyte)sampleValue < 0)
                 {
                     sampleValue = 0;

@@ -322,15 +322,15 @@ public bool read(ref BinaryReader br, ref byte[] output, ref MusicInfo minfo)
      		if(CurrentPosition == pat_size) minfo.loopFrame = frame_count;
               // The position list holds pattern byte offsets with a stride of 6, so dividing by 6
               // gives the pattern number.
-              ind = patterns_ptr + buffer[ptrnpos + CurrentPosition] - address;
+              ind = patterns_ptr + buffer[ptrnpos + CurrentPosition];
     		pattern = (byte)(buffer[ptrnpos + CurrentPosition] / 6);
 		position=0;chan1.position =0;
 
 		chan2.position =0;
 		chan3.position =0;
-    		chan1.Address_In_Pattern =(ushort)( buffer[ind++]| buffer[ind++]<<8);
-    		chan2.Address_In_Pattern = (ushort)(buffer[ind++]|buffer[ind++]<<8);
-    		chan3.Address_In_Pattern = (ushort)(buffer[ind++]|buffer[ind++]<<8);
+    		chan1.Address_In_Pattern =(ushort)(( buffer[ind++]| buffer[ind++]<<8) - address);
+    		chan2.Address_In_Pattern = (ushort)((buffer[ind++]|buffer[ind++]<<8) - address);
+    		chan3.Address_In_Pattern = (ushort)((buffer[ind++]|buffer[ind++]<<8) - address);
     	    }
 		   GTR_PatternInterpreter(ref chan1);
         

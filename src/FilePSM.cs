@@ -5,6 +5,17 @@ using System.IO;
  * Parser for PSM files.
  */
 namespace AYPlayer {
+    /// <summary>
+    /// Per-channel state for the PSM interpreter. Bit 7 of SmpTick marks a stopped sample.
+    /// </summary>
+    struct PSM_Channel_Parameters {
+        public UInt16 Address_In_Pattern, RetAddress, DivShift;
+        public Byte RetCnt, Note, Vol, SmpTick, LoopCnt, OrnTick, Orn, EnvType, EnvDiv, Samp, Skip_Notes;
+        public Int32 VolCnt, Note_Skip_Counter;
+        public Byte Amplitude;
+        public UInt16 Ton;
+    }
+
     internal class FilePSM {
         private static Byte[] buffer;
         private static Byte[] regz = null;
@@ -226,7 +237,8 @@ namespace AYPlayer {
 
             try {
                 flength = (int)br.BaseStream.Length;
-                buffer = new Byte[flength];
+                // Room past the end: a stopped sample's tick reads up to 0x103 bytes past its start.
+                buffer = new Byte[flength + 0x103];
                 br.Read(buffer, 0, flength);
                 br.Close();
             } catch (IOException) {

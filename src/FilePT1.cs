@@ -6,6 +6,19 @@ using System.IO;
  * Parser for PT1 files.
  */
 namespace AYPlayer {
+    /// <summary>
+    /// Per-channel state for the PT1 interpreter.
+    /// </summary>
+    struct PT1_Channel_Parameters {
+        public UInt16 Address_In_Pattern, SamplePointer, OrnamentPointer;
+        public Byte Note, Volume, Position_In_Sample, Sample_Length, Loop_Sample_Position;
+        public Byte Number_Of_Notes_To_Skip;
+        public Int32 Note_Skip_Counter;
+        public bool Enabled, Ornament_Enabled, Envelope_Enabled;
+        public Byte Amplitude;
+        public UInt16 Ton;
+    }
+
     internal class FilePT1 {
         private static Byte[] buffer;
         static Byte[] regz = null;

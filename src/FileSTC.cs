@@ -5,6 +5,26 @@ using System.Text;
 
 namespace AYPlayer
 {
+    /// <summary>
+    /// Per-channel state for the STC interpreter. A Sample_Tik_Counter below 0 means the sample
+    /// has stopped.
+    /// </summary>
+    struct STC_Channel_Parameters
+    {
+        public ushort Address_In_Pattern;
+        public ushort SamplePointer;
+        public ushort OrnamentPointer;
+        public byte Note;
+        public byte Position_In_Sample;
+        public byte Number_Of_Notes_To_Skip;
+        public int Note_Skip_Counter;
+        public int Sample_Tik_Counter;
+        public bool Ornament_Enabled;
+        public bool Envelope_Enabled;
+        public byte Amplitude;
+        public ushort Ton;
+    }
+
     class FileSTC
     {
         static byte[] buffer;

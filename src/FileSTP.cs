@@ -6,6 +6,32 @@ using System.Text.RegularExpressions;
 
 namespace AYPlayer
 {
+    /// <summary>
+    /// Per-channel state for the STP interpreter.
+    /// </summary>
+    struct STP_Channel_Parameters
+    {
+        public ushort Address_In_Pattern;
+        public ushort SamplePointer;
+        public ushort OrnamentPointer;
+        public byte Note;
+        public byte Position_In_Sample;
+        public byte Loop_Sample_Position;
+        public byte Sample_Length;
+        public byte Position_In_Ornament;
+        public byte Loop_Ornament_Position;
+        public byte Ornament_Length;
+        public byte Number_Of_Notes_To_Skip;
+        public int Note_Skip_Counter;
+        public int Current_Ton_Sliding;
+        public sbyte Glissade;
+        public byte Volume;
+        public bool Enabled;
+        public bool Envelope_Enabled;
+        public byte Amplitude;
+        public ushort Ton;
+    }
+
     class FileSTP
     {
         static byte[] buffer;

@@ -14,7 +14,7 @@ namespace AYPlayer
             {
                 int fileSize = (int)br.BaseStream.Length;
                 minfo.chiptype = (uint)br.ReadUInt16();
-                if ((minfo.chiptype != 0x594D) && (minfo.chiptype != 0x4D59) && //AY Or YM
+                if ((minfo.chiptype != 0x5941) && (minfo.chiptype != 0x4D59) && //AY Or YM
                         (minfo.chiptype != 0x7961) && (minfo.chiptype != 0x6D79))    //ay Or ym
                 {
                     minfo.error_string = "Wrong VTX file!";
@@ -37,13 +37,13 @@ namespace AYPlayer
                     return (false);
                 }
                 ASCIIEncoding asciiEnc = new ASCIIEncoding();
-                minfo.Title = ReadNullTerminationString(br, asciiEnc);
-                minfo.Artist = ReadNullTerminationString(br, asciiEnc);
+                minfo.Title = br.ReadNullTerminationString(asciiEnc);
+                minfo.Artist = br.ReadNullTerminationString(asciiEnc);
                 if ((minfo.chiptype == 0x7961) || (minfo.chiptype == 0x6D79))
                 {
-                    minfo.Prog = ReadNullTerminationString(br, asciiEnc);
-                    minfo.Editor = ReadNullTerminationString(br, asciiEnc);
-                    minfo.Comments = ReadNullTerminationString(br, asciiEnc);
+                    minfo.Prog = br.ReadNullTerminationString(asciiEnc);
+                    minfo.Editor = br.ReadNullTerminationString(asciiEnc);
+                    minfo.Comments = br.ReadNullTerminationString(asciiEnc);
                 }
 
                 int dataSize = (int)(fileSize - br.BaseStream.Position);
@@ -96,48 +96,6 @@ namespace AYPlayer
                 }
             }
             return lframes;
-        }
-
-        static UInt32 SwapByteOrder(UInt32 valueToSwap)
-        {
-            uint value = valueToSwap;
-            uint new_value = ((0x000000ff & (value >> 24)) |
-                              (0x0000ff00 & (value >> 8)) |
-                              (0x00ff0000 & (value << 8)) |
-                              (0xff000000 & (value << 24)));
-            return new_value;
-        }
-
-        static UInt16 SwapByteOrder(UInt16 valueToSwap)
-        {
-            UInt16 value = valueToSwap;
-            int new_value = ((0x00ff & (value >> 8)) |
-                              (0xff00 & (value << 8)));
-            return (UInt16)(new_value);
-        }
-
-        private static String ReadNullTerminationString(BinaryReader reader, Encoding encoding)
-        {
-            byte[] b = new byte[1];
-            var builder = new StringBuilder();
-
-            while (((b[0] = reader.ReadByte()) > 0) && (reader.BaseStream.Position < reader.BaseStream.Length))
-            {
-                builder.Append(encoding.GetString(b));
-            }
-            return builder.ToString();
-        }
-        private static String ReadNullTerminationString(MemoryStream reader, Encoding encoding)
-        {
-            byte[] b = new byte[1];
-            var builder = new StringBuilder();
-
-            while (((b[0] = (Byte)reader.ReadByte()) > 0) && (reader.Position < reader.Length))
-            {
-                builder.Append(encoding.GetString(b));
-            }
-
-            return builder.ToString();
         }
     }
 }

@@ -5,6 +5,7 @@ namespace AYPlayer
     using System;
     using System.Collections.Generic;
     using System.IO.Ports;
+    using NAudio.Wave;
 
     #endregion
 
@@ -541,11 +542,11 @@ namespace AYPlayer
                 }
             }
 
-            // On the last frame, playback jumps to loopFrame - 1. If loop is off, it also asks for
+            // On the last frame, playback jumps back to loopFrame. If loop is off, it also asks for
             // the next track.
             if (prov.frame == mi.frameCount - 1)
             {
-                prov.frame = mi.loopFrame - 1;
+                prov.frame = mi.loopFrame;
                 if (!loop)
                 {
                     play_next = true;
