@@ -386,6 +386,7 @@ if(Win1251Code.GetString(buffer,0,4)!="FXSM")
 
    // The header word at 4 is the load address of the data following the 6-byte header. Subtracting
    // 6 more makes file offset = address - this.
+   Noise_Base = 0;
    address = BitConverter.ToUInt16 (buffer,4);
    address -= 6;
    initA = (ushort)(BitConverter.ToUInt16 (buffer,6)-address);

@@ -288,6 +288,11 @@ namespace AYPlayer {
 
             int u = 0;
 
+            if ((positions_ptr >= flength) || (ornaments_ptr >= flength)
+                || (patterns_ptr >= flength) || (samples_ptr >= flength)) {
+                minfo.error_string = "Wrong PSM file structure!";
+                return false;
+            }
             CurrentPosition = 0;
             int LoopingPosition = 0;
             //  Find the length of the song and the loop point
@@ -305,11 +310,6 @@ namespace AYPlayer {
 
             //  Start getting the registers
             CurrentPosition = -1;
-            if ((positions_ptr >= flength) || (ornaments_ptr >= flength)
-                || (patterns_ptr >= flength) || (samples_ptr >= flength)) {
-                minfo.error_string = "Wrong PSM file structure!";
-                return false;
-            }
             while (true) {
                 regz[13] = 0xff;
                 DelayCounter -= 1;

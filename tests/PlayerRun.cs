@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace AYPlayer.Tests
@@ -33,14 +34,18 @@ namespace AYPlayer.Tests
             }
             start.Environment["AYPLAYER_WAV"] = WavPath;
             process = Process.Start(start);
-            process.OutputDataReceived += (sender, e) =>
+
+            // A thread of its own, not the thread pool, which blocked tests can starve.
+            var reader = new Thread(() =>
             {
-                if (e.Data != null)
+                string line;
+                while ((line = process.StandardOutput.ReadLine()) != null)
                 {
-                    lines.Add(e.Data);
+                    lines.Add(line);
                 }
-            };
-            process.BeginOutputReadLine();
+            });
+            reader.IsBackground = true;
+            reader.Start();
         }
 
         public bool HasExited
