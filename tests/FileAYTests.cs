@@ -33,7 +33,7 @@ namespace AYPlayer.Tests
             Word(b, at, target - at);
         }
 
-        private static byte[] BuildAy()
+        internal static byte[] BuildAy()
         {
             var b = new byte[112 + Code.Length];
             System.Text.Encoding.ASCII.GetBytes("ZXAYEMUL").CopyTo(b, 0);

@@ -72,10 +72,7 @@ namespace AYPlayer.Tests
 
         private static MusicInfo Read(byte[] module, out bool ok, out byte[] output)
         {
-            var br = new BinaryReader(new MemoryStream(module));
-            output = null;
-            var minfo = new MusicInfo();
-            ok = new FileFLS().read(ref br, ref output, ref minfo);
+            ok = Modules.Read(new FileFLS().read, module, out output, out MusicInfo minfo);
             return minfo;
         }
 

@@ -71,10 +71,7 @@ namespace AYPlayer.Tests
 
         private static MusicInfo Read(byte[] module, out bool ok, out byte[] output)
         {
-            var br = new BinaryReader(new MemoryStream(module));
-            output = null;
-            var minfo = new MusicInfo();
-            ok = new FileFTC().read(ref br, ref output, ref minfo);
+            ok = Modules.Read(new FileFTC().read, module, out output, out MusicInfo minfo);
             return minfo;
         }
 

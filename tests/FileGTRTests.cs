@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Xunit;
+using static AYPlayer.Tests.Modules;
 
 namespace AYPlayer.Tests
 {
@@ -52,15 +53,7 @@ namespace AYPlayer.Tests
 
         private static bool Read(byte[] module, out byte[] output, out MusicInfo minfo)
         {
-            var br = new BinaryReader(new MemoryStream(module));
-            output = null;
-            minfo = new MusicInfo();
-            return new FileGTR().read(ref br, ref output, ref minfo);
-        }
-
-        private static byte[] Frame(byte[] output, int f)
-        {
-            return output.AsSpan(f * 16, 16).ToArray();
+            return Modules.Read(new FileGTR().read, module, out output, out minfo);
         }
 
         [Fact]

@@ -9,12 +9,9 @@ namespace AYPlayer.Tests
         // data/tune.vtx: id "AY", stereo 1, loop 5, clock 1773400, 50 Hz, 280 data bytes,
         // "Test Tune", "Test Artist", then a raw -lh5- stream made with lha from 14 registers x 20
         // frames stored register by register, register r at frame j holding 3 * r + j.
-        private static bool Read(byte[] bytes, out byte[] output, out MusicInfo minfo)
+        private static bool Read(byte[] module, out byte[] output, out MusicInfo minfo)
         {
-            var br = new BinaryReader(new MemoryStream(bytes));
-            output = null;
-            minfo = new MusicInfo();
-            return new FileVTX().read(ref br, ref output, ref minfo);
+            return Modules.Read(new FileVTX().read, module, out output, out minfo);
         }
 
         [Fact]

@@ -44,6 +44,21 @@ namespace AYPlayer.Tests
         }
 
         [Fact]
+        public void AyFileWithTwoSongsGivesTwoEntries()
+        {
+            string ay = Path.Combine(Path.GetTempPath(), "ayplayer-" + Guid.NewGuid() + ".ay");
+            File.WriteAllBytes(ay, FileAYTests.BuildAy());
+            using (var run = new PlayerRun(ay))
+            {
+                run.WaitFor("Title: Song A");
+                run.WaitFor("Title: Song B");
+                run.Send("n");
+                Assert.Equal(0, run.Exit());
+            }
+            File.Delete(ay);
+        }
+
+        [Fact]
         public void WrongFormatPrintsItsReadersErrorAndTheNextFilePlays()
         {
             string bad = Path.Combine(Path.GetTempPath(), "ayplayer-" + Guid.NewGuid() + ".stc");
