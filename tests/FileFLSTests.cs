@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Xunit;
+using static AYPlayer.Tests.Modules;
 
 namespace AYPlayer.Tests
 {
@@ -75,8 +76,6 @@ namespace AYPlayer.Tests
             ok = Modules.Read(new FileFLS().read, module, out output, out MusicInfo minfo);
             return minfo;
         }
-
-        private static int Tone(byte[] o, int frame, int ch) => o[frame * 16 + ch * 2] | o[frame * 16 + ch * 2 + 1] << 8;
 
         private static int[] Vols(byte[] o, int frame) => new int[] { o[frame * 16 + 8], o[frame * 16 + 9], o[frame * 16 + 10] };
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Xunit;
+using static AYPlayer.Tests.Modules;
 
 namespace AYPlayer.Tests
 {
@@ -74,8 +75,6 @@ namespace AYPlayer.Tests
             ok = Modules.Read(new FileFTC().read, module, out output, out MusicInfo minfo);
             return minfo;
         }
-
-        private static int Tone(byte[] o, int frame, int ch) => o[frame * 16 + ch * 2] | o[frame * 16 + ch * 2 + 1] << 8;
 
         private static int Vol(byte[] o, int frame, int ch) => o[frame * 16 + 8 + ch];
 

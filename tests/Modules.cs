@@ -5,7 +5,7 @@ namespace AYPlayer.Tests
 {
     /// <summary>
     /// What the reader tests share: a reader's call as the program makes it, a frame of its output,
-    /// and a little-endian word in a module.
+    /// a channel's tone in it, and a little-endian word in a module.
     /// </summary>
     internal static class Modules
     {
@@ -22,6 +22,14 @@ namespace AYPlayer.Tests
         public static byte[] Frame(byte[] output, int f)
         {
             return output.AsSpan(f * 16, 16).ToArray();
+        }
+
+        /// <summary>
+        /// The tone period of channel ch (0 to 2) in a frame.
+        /// </summary>
+        public static int Tone(byte[] output, int f, int ch)
+        {
+            return output[f * 16 + ch * 2] | output[f * 16 + ch * 2 + 1] << 8;
         }
 
         public static void Put(byte[] m, int at, int value)
