@@ -26,7 +26,7 @@ namespace AYPlayer
         public int count(string filename)
         {
             int songs = 1;
-            FileStream s;
+            FileStream s = null;
             BinaryReader br;
             try
             {
@@ -38,6 +38,7 @@ namespace AYPlayer
             }
             catch (Exception)
             {
+                s?.Close();
                 return 1;
             }
 

@@ -179,7 +179,7 @@ private void FXM_PatternInterpreter(ref FXM_Channel_Parameters chan,int init_add
     if(a <= 0x54) /* New note */ 
      {
       if(a !=0) 
-    	{ chan.Note = a - 1 + chan.Transposit;
+    	{ chan.Note = (sbyte)(a - 1 + chan.Transposit);
           // The sbyte cast makes notes 0x80 and above count as negative, so they clamp to 0 rather
           // than to the top.
           if((sbyte)chan.Note>0x53) 

@@ -142,7 +142,7 @@ private void GTR_PatternInterpreter(ref GTR_Channel_Parameters chan)
                 return;
 	       }
        }
-       else if(a <= 0xEF)
+       if(a >= 0xE0 && a <= 0xEF)
        {
         /* Set actual volume - 0xE0-0xEF */
         a ^= 0xFF;

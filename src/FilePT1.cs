@@ -23,8 +23,8 @@ namespace AYPlayer {
         private static Byte[] buffer;
         static Byte[] regz = null;
         private static UInt16 patterns_ptr, ornaments_ptr, samples_ptr, positions_ptr;
-        private static Byte delay, positions, loop, pattern, position;
-        private static Int32 flength, DelayCounter, CurrentPosition;
+        private static Byte delay, positions, loop, pattern, position, DelayCounter;
+        private static Int32 flength, CurrentPosition;
         private static UInt16[] PT2_Table =
         {
         0xEF8, 0xE10, 0xD60, 0xC80, 0xBD8, 0xB28, 0xA88, 0x9F0, 0x960, 0x8E0, 0x858, 0x7E0,
@@ -189,65 +189,73 @@ namespace AYPlayer {
             ChanC.Volume = 15;
             minfo.loopFrame = 0;
 
-            while (true) {
-                regz[13] = 0xFF;
-                DelayCounter -= 1;
-                if (DelayCounter == 0) {
-                    position += 1;
+            try {
+                while (true) {
+                    regz[13] = 0xFF;
+                    DelayCounter -= 1;
+                    if (DelayCounter == 0) {
+                        position += 1;
 
-                    //  Read patterns from file
-                    ChanA.Note_Skip_Counter -= 1;
-                    if (ChanA.Note_Skip_Counter < 0) {
-                        if ((CurrentPosition == -1) || (buffer[ChanA.Address_In_Pattern]
-                            == 255)) {
-                            CurrentPosition += 1;
-                            position = 0;
-                            if (CurrentPosition == positions) {
-                                break;
+                        //  Read patterns from file
+                        ChanA.Note_Skip_Counter -= 1;
+                        if (ChanA.Note_Skip_Counter < 0) {
+                            if ((CurrentPosition == -1) || (buffer[ChanA.Address_In_Pattern]
+                                == 255)) {
+                                CurrentPosition += 1;
+                                position = 0;
+                                if (CurrentPosition == positions) {
+                                    break;
+                                }
+                                if (CurrentPosition == loop) {
+                                    minfo.loopFrame = u;
+                                }
+                                pattern = buffer[positions_ptr + CurrentPosition];
+                                ChanA.Address_In_Pattern = BitConverter.ToUInt16(buffer, patterns_ptr + pattern * 6);
+                                ChanB.Address_In_Pattern = BitConverter.ToUInt16(buffer, patterns_ptr + pattern * 6 + 2);
+                                ChanC.Address_In_Pattern = BitConverter.ToUInt16(buffer, patterns_ptr + pattern * 6 + 4);
                             }
-                            if (CurrentPosition == loop) {
-                                minfo.loopFrame = u;
-                            }
-                            pattern = buffer[positions_ptr + CurrentPosition];
-                            ChanA.Address_In_Pattern = BitConverter.ToUInt16(buffer, patterns_ptr + pattern * 6);
-                            ChanB.Address_In_Pattern = BitConverter.ToUInt16(buffer, patterns_ptr + pattern * 6 + 2);
-                            ChanC.Address_In_Pattern = BitConverter.ToUInt16(buffer, patterns_ptr + pattern * 6 + 4);
+                            PT1_PatternInterpreter(ref ChanA);
                         }
-                        PT1_PatternInterpreter(ref ChanA);
+                        ChanB.Note_Skip_Counter -= 1;
+                        if (ChanB.Note_Skip_Counter < 0) {
+                            PT1_PatternInterpreter(ref ChanB);
+                        }
+                        ChanC.Note_Skip_Counter -= 1;
+                        if (ChanC.Note_Skip_Counter < 0) {
+                            PT1_PatternInterpreter(ref ChanC);
+                        }
+                        DelayCounter = delay;
                     }
-                    ChanB.Note_Skip_Counter -= 1;
-                    if (ChanB.Note_Skip_Counter < 0) {
-                        PT1_PatternInterpreter(ref ChanB);
-                    }
-                    ChanC.Note_Skip_Counter -= 1;
-                    if (ChanC.Note_Skip_Counter < 0) {
-                        PT1_PatternInterpreter(ref ChanC);
-                    }
-                    DelayCounter = delay;
-                }
-                Byte TempMixer = 0;
-                PT1_GetRegisters(ref ChanA, ref TempMixer);
-                PT1_GetRegisters(ref ChanB, ref TempMixer);
-                PT1_GetRegisters(ref ChanC, ref TempMixer);
+                    Byte TempMixer = 0;
+                    PT1_GetRegisters(ref ChanA, ref TempMixer);
+                    PT1_GetRegisters(ref ChanB, ref TempMixer);
+                    PT1_GetRegisters(ref ChanC, ref TempMixer);
 
-                // Send the gotten register data to the output array
-                regz[0] = (Byte)ChanA.Ton;
-                regz[1] = (Byte)(ChanA.Ton >> 8 & 15);
-                regz[2] = (Byte)ChanB.Ton;
-                regz[3] = (Byte)(ChanB.Ton >> 8 & 15);
-                regz[4] = (Byte)ChanC.Ton;
-                regz[5] = (Byte)(ChanC.Ton >> 8 & 15);
-                regz[7] = TempMixer;
-                regz[8] = (Byte)ChanA.Amplitude;
-                regz[9] = (Byte)ChanB.Amplitude;
-                regz[10] = (Byte)ChanC.Amplitude;
-                regz[14] = pattern;
-                regz[15] = position;
-                regz.CopyTo(output, u * 16);
-                u++;
-                if ((u * 16) % 4096 == 0) {
-                    Array.Resize(ref output, u * 16 + 4096);
+                    // Send the gotten register data to the output array
+                    regz[0] = (Byte)ChanA.Ton;
+                    regz[1] = (Byte)(ChanA.Ton >> 8 & 15);
+                    regz[2] = (Byte)ChanB.Ton;
+                    regz[3] = (Byte)(ChanB.Ton >> 8 & 15);
+                    regz[4] = (Byte)ChanC.Ton;
+                    regz[5] = (Byte)(ChanC.Ton >> 8 & 15);
+                    regz[7] = TempMixer;
+                    regz[8] = (Byte)ChanA.Amplitude;
+                    regz[9] = (Byte)ChanB.Amplitude;
+                    regz[10] = (Byte)ChanC.Amplitude;
+                    regz[14] = pattern;
+                    regz[15] = position;
+                    regz.CopyTo(output, u * 16);
+                    u++;
+                    if ((u * 16) % 4096 == 0) {
+                        Array.Resize(ref output, u * 16 + 4096);
+                    }
                 }
+            } catch (IndexOutOfRangeException) {
+                minfo.error_string = "Wrong PT1 file!";
+                return false;
+            } catch (ArgumentException) {
+                minfo.error_string = "Wrong PT1 file!";
+                return false;
             }
             buffer = null;
             minfo.frameCount = u;

@@ -144,7 +144,10 @@ namespace AYPlayer
 
                 int i = chan.SamplePointer + chan.Position_In_Sample * 4;
                 if ((i + 3) >= flength)
+                {
+                    tempmixer >>= 1;
                     return;
+                }
                 byte b = buffer[i++];
                 byte c = buffer[i++];
                 chan.Ton = (ushort)(ST_Table[Ton] + chan.Current_Ton_Sliding + BitConverter.ToInt16(buffer, i));

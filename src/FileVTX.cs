@@ -58,6 +58,7 @@ namespace AYPlayer
                 if (!lzh.LzUnpack(ref frames, 0x000, dataSize, ref output, (int)dataFileSize))
                 {
                     minfo.error_string = "Sorry, but song data unpacked incorrectly!";
+                    return (false);
                 }
                 MemoryStream mem = new MemoryStream(output);
                 output = ReadAllFrames(mem, minfo.frameCount, 14);
@@ -65,6 +66,7 @@ namespace AYPlayer
             }
             catch (IOException)
             {
+                br.Close();
                 minfo.error_string = "I/O Error!";
                 return (false);
             }

@@ -254,6 +254,8 @@ namespace AYPlayer
                         }
                         else
                         {
+                            waveOut.Dispose();
+                            waveOut = null;
                             return -1;
                         }
                     }
@@ -526,11 +528,9 @@ namespace AYPlayer
                                 sp.Write(outputByte, 0, 1);
                             }
                         }
-
-                        // Because this is reset inside the loop, only register 0 is forced on the
-                        // first tick. Later registers rely on the comparison or random check.
-                        firstbuf = false;
                     }
+
+                    firstbuf = false;
                 }
             }
             catch (System.IO.IOException)

@@ -2954,6 +2954,7 @@ public class Z80
                                     tmp=(byte)(L&CF);
                                     L>>=1;
                                     F=(byte)(SZP[L]|tmp);
+                                    memory[tmp1]=L;
                                     break;
                                 case 62:                   // SRL (IX+dd)
                                     cycle+=23;
@@ -4142,7 +4143,7 @@ public class Z80
                             }
                             break;
                         case 0xA1:                        // CPI
-                            cycle+=21;
+                            cycle+=16;
                             cpi();
                             break;
                         case 0xA2:                        // INI
@@ -4188,7 +4189,7 @@ public class Z80
                             F=(byte)((F&NCHNF&NVPF)|((tmp&SF)>>6));
                             break;
                         case 0xB0:                        // LDIR
-                            cycle+=21;
+                            cycle+=16;
                             memory[DE++]=memory[HL++];
                             F&=SZCF;
                             if(C==0)
@@ -4200,37 +4201,37 @@ public class Z80
                             {
                                 F|=VPF;
                                 // The instruction repeats by moving PC back onto the ED B0 opcode,
-                                // at a cost of 21 per pass. The last pass takes back 5, for 16.
+                                // at a cost of 21 per pass. The last pass skips these 5, for 16.
                                 PC-=2;
-                                cycle-=5;
+                                cycle+=5;
                             }
                             break;
                         case 0xB1:                        // CPIR
-                            cycle+=21;
+                            cycle+=16;
                             cpir();
                             break;
                         case 0xB2:                        // INIR
-                            cycle+=21;
+                            cycle+=16;
                             inir();
                             break;
                         case 0xB3:                        // OTIR
-                            cycle+=21;
+                            cycle+=16;
                             otir();
                             break;
                         case 0xB8:                        // LDDR
-                            cycle+=21;
+                            cycle+=16;
                             lddr();
                             break;
                         case 0xB9:                        // CPDR
-                            cycle+=21;
+                            cycle+=16;
                             cpdr();
                             break;
                         case 0xBA:                        // INDR
-                            cycle+=21;
+                            cycle+=16;
                             indr();
                             break;
                         case 0xBB:                        // OTDR
-                            cycle+=21;
+                            cycle+=16;
                             otdr();
                             break;
                         // Undefined ED opcodes take 8 T-states and do nothing.
@@ -5088,6 +5089,7 @@ public class Z80
                                     tmp=(byte)(L&CF);
                                     L>>=1;
                                     F=(byte)(SZP[L]|tmp);
+                                    memory[c]=L;
                                     break;
                                 case 62:                       // SRL (IY+dd)
                                     cycle+=23;
@@ -6165,12 +6167,12 @@ public class Z80
         {
             F|=VPF;
         }
-        // The loop repeats by moving PC back onto the two-byte ED B8 opcode. The 5 T-states taken
-        // back make the last pass cost 16 rather than 21.
+        // The loop repeats by moving PC back onto the two-byte ED B8 opcode. The 5 T-states added
+        // here make a repeating pass cost 21, and the last pass 16.
         if(BC!=0)
         {
             PC-=2;
-            cycle-=5;
+            cycle+=5;
         }
     }
 
@@ -6185,9 +6187,9 @@ public class Z80
             B--;
         }
         C--;
-        // cpA's sign, zero and half-carry flags are kept here. Its carry and P/V bits are cleared
-        // and the saved carry is put back.
-        F=(byte)((F&NSZHF&NCF)|tmp);
+        // cpA's sign, zero, half-carry and subtract flags are kept here. Its carry, P/V and 5/3
+        // bits are cleared and the saved carry is put back.
+        F=(byte)((F&(SF|ZF|HNF))|tmp);
         if(B!=0 || C!=0)
         {
             F|=VPF;
@@ -6203,13 +6205,12 @@ public class Z80
 
     private void cpir()
     {
-        // cpir repeats while BC is non-zero. No zero-flag test is made here to stop the loop on a
-        // match.
+        // cpir repeats while BC is non-zero and stops early on a match, when the zero flag is set.
         cpi();
-        if(B!=0 || C!=0)
+        if((B!=0 || C!=0) && (F&ZF)==0)
         {
             PC-=2;
-            cycle-=5;
+            cycle+=5;
         }
     }
 
@@ -6223,7 +6224,7 @@ public class Z80
             B--;
         }
         C--;
-        F=(byte)((F&NSZHF&NCF)|tmp);
+        F=(byte)((F&(SF|ZF|HNF))|tmp);
         if(B!=0 || C!=0)
         {
             F|=VPF;
@@ -6238,10 +6239,10 @@ public class Z80
     private void cpdr()
     {
         cpd();
-        if(B!=0 || C!=0)
+        if((B!=0 || C!=0) && (F&ZF)==0)
         {
             PC-=2;
-            cycle-=5;
+            cycle+=5;
         }
     }
 
@@ -6291,7 +6292,7 @@ public class Z80
         if(B!=0)
         {
             PC-=2;
-            cycle-=5;
+            cycle+=5;
         }
     }
 
@@ -6329,7 +6330,7 @@ public class Z80
         if(B!=0)
         {
             PC-=2;
-            cycle-=5;
+            cycle+=5;
         }
     }
 
@@ -6352,7 +6353,7 @@ public class Z80
         if(B!=0)
         {
             PC-=2;
-            cycle-=5;
+            cycle+=5;
         }
     }
 
@@ -6373,7 +6374,7 @@ public class Z80
         if(B!=0)
         {
             PC-=2;
-            cycle-=5;
+            cycle+=5;
         }
     }
 

@@ -107,6 +107,20 @@ namespace AYPlayer.Tests
         }
 
         [Fact]
+        public void TransposedNoteOf0x80OrMoreClampsToTheLowest()
+        {
+            // A, B, C share one stream: call 3, jump to start. 3: sample 4, ornament 5, transpose
+            // +0x7F, note 2 (0x80) for 1 frame, return.
+            byte[] module = Build(L, 0, L, 1, L, 2, 0x81, P, 3, 0x80, P, 2,
+                L, 3, 0x87, P, 4, 0x86, P, 5, 0x88, 0x7F, 0x02, 1, 0x89,
+                L, 4, 15, 1, 0x80, P, 4,
+                L, 5, 0, 0x80, P, 5);
+            Assert.True(Read(module, out byte[] o, out MusicInfo minfo));
+            Assert.Equal(1, minfo.frameCount);
+            Assert.Equal(new byte[] { 0xBF, 0x0F, 0xBF, 0x0F, 0xBF, 0x0F }, Frame(o, 0)[..6]);
+        }
+
+        [Fact]
         public void RejectsFileThatIsNotFxm()
         {
             byte[] module = Build(L, 0, L, 1, L, 2, 0x00, 1);

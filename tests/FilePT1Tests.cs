@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 using static AYPlayer.Tests.Modules;
 
@@ -90,6 +91,31 @@ namespace AYPlayer.Tests
 
             Assert.False(new FilePT1().read(ref br, ref o, ref mi));
             Assert.Equal("Wrong PT1 file!", mi.error_string);
+
+            // A pattern table, then a pattern stream, that points past the end of the file.
+            var empty = new byte[] { 0x90, 0xFF };
+            var m = Module(2, 0, new byte[] { 0 }, new byte[] { 0 }, empty, empty, empty);
+            Put(m, 67, 0xFFF0);
+            Assert.False(Read(m, out o, out mi));
+            Assert.Equal("Wrong PT1 file!", mi.error_string);
+            m = Module(2, 0, new byte[] { 0 }, new byte[] { 0 }, empty, empty, empty);
+            Put(m, m[67] | m[68] << 8, 0xFFF0);
+            Assert.False(Read(m, out o, out mi));
+            Assert.Equal("Wrong PT1 file!", mi.error_string);
+        }
+
+        [Fact]
+        public void Read_DelayZero_GivesRowsOf256Frames()
+        {
+            // Header delay 0: A sample 0, note 36 | end; B, C one empty row.
+            var m = Module(0, 0, new byte[] { 0 }, new byte[] { 0 },
+                new byte[] { 0x60, 0x24, 0xFF }, new byte[] { 0x90 }, new byte[] { 0x90 });
+            MusicInfo mi = null;
+            var read = Task.Run(() => Read(m, out _, out mi));
+
+            Assert.True(read.Wait(TimeSpan.FromSeconds(10)), "read does not end");
+            Assert.True(read.Result, mi.error_string);
+            Assert.Equal(256, mi.frameCount);
         }
 
         [Fact]
