@@ -116,6 +116,7 @@ public class Z80
     private static byte ZVPF=(byte)(ZF|VPF);
     private static byte SZVPF=(byte)(SF|ZF|VPF);
     private static byte SZCF=(byte)(SF|ZF|CF);
+    private static byte SZHNF=(byte)(SF|ZF|HNF);
     private static byte XYF=0x28;   // 5,3 bits
     // Negative flag bit positions
     private static byte NSF=0x7f;   // sign
@@ -135,7 +136,6 @@ public class Z80
     /// </summary>
     private static byte NCHNF=(byte)(NCF&NHNF);
     private static byte NXYF=(byte)(NXF&NYF);
-    private static byte NSZHF=(byte)(NSF&NZF&NHF);
     /// <summary>
     /// CPCswitch holds the top two bits of the first control write on port high byte 246, or 0 when
     /// no sequence is armed.
@@ -6189,7 +6189,7 @@ public class Z80
         C--;
         // cpA's sign, zero, half-carry and subtract flags are kept here. Its carry, P/V and 5/3
         // bits are cleared and the saved carry is put back.
-        F=(byte)((F&(SF|ZF|HNF))|tmp);
+        F=(byte)((F&SZHNF)|tmp);
         if(B!=0 || C!=0)
         {
             F|=VPF;
@@ -6224,7 +6224,7 @@ public class Z80
             B--;
         }
         C--;
-        F=(byte)((F&(SF|ZF|HNF))|tmp);
+        F=(byte)((F&SZHNF)|tmp);
         if(B!=0 || C!=0)
         {
             F|=VPF;
