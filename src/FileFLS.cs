@@ -79,7 +79,7 @@ namespace AYPlayer
         {
             while (true)
             {
-                byte command = buffer[(int)chan.Address_In_Pattern];
+                byte command = buffer[chan.Address_In_Pattern];
                 chan.Address_In_Pattern += 1;
                 if (command <= 95)
                 {
@@ -93,9 +93,9 @@ namespace AYPlayer
                     if (command <= 111)
                     {
                         command -= 96;
-                        chan.Loop_Sample_Position = buffer[(int)samples_ptr + command * 4];
-                        chan.Sample_Length = buffer[(int)samples_ptr + command * 4 + 1];
-                        chan.SamplePointer = BitConverter.ToUInt16(buffer, (int)samples_ptr + command * 4 + 2);
+                        chan.Loop_Sample_Position = buffer[samples_ptr + command * 4];
+                        chan.Sample_Length = buffer[samples_ptr + command * 4 + 1];
+                        chan.SamplePointer = BitConverter.ToUInt16(buffer, samples_ptr + command * 4 + 2);
                         chan.SamplePointer -= addition;
                     }
                     else
@@ -110,7 +110,7 @@ namespace AYPlayer
                             if (command <= 127)
                             {
                                 command -= 113;
-                                chan.OrnamentPointer = BitConverter.ToUInt16(buffer, (int)ornaments_ptr + command * 2);
+                                chan.OrnamentPointer = BitConverter.ToUInt16(buffer, ornaments_ptr + command * 2);
                                 chan.OrnamentPointer -= addition;
                                 chan.Ornament_Enabled = true;
                                 chan.Envelope_Enabled = false;
@@ -131,8 +131,8 @@ namespace AYPlayer
                                     if (command <= 142)
                                     {
                                         command -= 128;
-                                        FileFLS.regz[13] = command;
-                                        FileFLS.regz[11] = buffer[(int)chan.Address_In_Pattern];
+                                        regz[13] = command;
+                                        regz[11] = buffer[chan.Address_In_Pattern];
                                         chan.Address_In_Pattern += 1;
                                         chan.Envelope_Enabled = true;
                                         chan.Ornament_Enabled = false;
@@ -171,8 +171,8 @@ namespace AYPlayer
                         chan.Position_In_Sample -= 1;
                     }
                 }
-                byte volumeByte = buffer[(int)chan.SamplePointer + (int)chan.Position_In_Sample * 3];
-                byte mixerByte = buffer[(int)chan.SamplePointer + (int)chan.Position_In_Sample * 3 + 1];
+                byte volumeByte = buffer[chan.SamplePointer + chan.Position_In_Sample * 3];
+                byte mixerByte = buffer[chan.SamplePointer + chan.Position_In_Sample * 3 + 1];
                 chan.Amplitude = (byte)(volumeByte & 15);
                 if (chan.Envelope_Enabled)
                 {
@@ -184,7 +184,7 @@ namespace AYPlayer
                 }
                 else
                 {
-                    FileFLS.regz[6] = (byte)(mixerByte & 31);
+                    regz[6] = (byte)(mixerByte & 31);
                 }
                 if ((mixerByte & 64) != 0)
                 {
@@ -193,7 +193,7 @@ namespace AYPlayer
                 byte note;
                 if (chan.Ornament_Enabled)
                 {
-                    note = buffer[(int)chan.OrnamentPointer + (int)chan.Position_In_Sample];
+                    note = buffer[chan.OrnamentPointer + chan.Position_In_Sample];
                 }
                 else
                 {
@@ -204,13 +204,13 @@ namespace AYPlayer
                 {
                     note = 95;
                 }
-                chan.Ton = (ushort)((int)(volumeByte << 4 & 3840) + (int)buffer[(int)chan.SamplePointer + (int)chan.Position_In_Sample * 3 + 2]);
+                chan.Ton = (ushort)((volumeByte << 4 & 3840) + buffer[chan.SamplePointer + chan.Position_In_Sample * 3 + 2]);
                 if ((mixerByte & 32) == 0)
                 {
-                    chan.Ton = (ushort)(-(int)chan.Ton);
+                    chan.Ton = (ushort)(-chan.Ton);
                 }
-                chan.Ton += ST_Table[(int)note];
-                chan.Position_In_Sample = (byte)((int)(chan.Position_In_Sample + 1 & 31));
+                chan.Ton += ST_Table[note];
+                chan.Position_In_Sample = (byte)(chan.Position_In_Sample + 1 & 31);
             }
             else
             {
@@ -221,19 +221,19 @@ namespace AYPlayer
 
         public bool read(ref BinaryReader br, ref byte[] output, ref MusicInfo minfo)
         {
-            FLS_Channel_Parameters Channel_A = default(FLS_Channel_Parameters);
-            FLS_Channel_Parameters Channel_B = default(FLS_Channel_Parameters);
-            FLS_Channel_Parameters Channel_C = default(FLS_Channel_Parameters);
+            var Channel_A = new FLS_Channel_Parameters();
+            var Channel_B = new FLS_Channel_Parameters();
+            var Channel_C = new FLS_Channel_Parameters();
             Channel_A.Sample_Tik_Counter = -1;
             Channel_B.Sample_Tik_Counter = -1;
             Channel_C.Sample_Tik_Counter = -1;
-            FileFLS.regz = new byte[16];
+            regz = new byte[16];
             minfo.clear();
             try
             {
-                FileFLS.flength = (int)br.BaseStream.Length;
-                FileFLS.buffer = new byte[FileFLS.flength];
-                br.Read(FileFLS.buffer, 0, FileFLS.flength);
+                flength = (int)br.BaseStream.Length;
+                buffer = new byte[flength];
+                br.Read(buffer, 0, flength);
                 br.Close();
             }
             catch (IOException)
@@ -241,32 +241,32 @@ namespace AYPlayer
                 minfo.error_string = "I/O Error!";
                 return false;
             }
-            if (FileFLS.flength < 10)
+            if (flength < 10)
             {
                 minfo.error_string = "Wrong FLS file structure!";
                 return false;
             }
-            FileFLS.positions_ptr = BitConverter.ToUInt16(FileFLS.buffer, 0);
-            FileFLS.ornaments_ptr = BitConverter.ToUInt16(FileFLS.buffer, 2);
-            FileFLS.samples_ptr = BitConverter.ToUInt16(FileFLS.buffer, 4);
-            FileFLS.patterns_ptr = 6;
-            byte positionsCount = (byte)((int)BitConverter.ToUInt16(FileFLS.buffer, 6) - (int)FileFLS.positions_ptr - 2);
+            positions_ptr = BitConverter.ToUInt16(buffer, 0);
+            ornaments_ptr = BitConverter.ToUInt16(buffer, 2);
+            samples_ptr = BitConverter.ToUInt16(buffer, 4);
+            patterns_ptr = 6;
+            byte positionsCount = (byte)(BitConverter.ToUInt16(buffer, 6) - positions_ptr - 2);
             int index = 7;
             bool found = false;
             ushort compileAddress = 0;
-            while (++index < FileFLS.flength)
+            while (++index < flength)
             {
-                if (FileFLS.buffer[index] == 0)
+                if (buffer[index] == 0)
                 {
                     found = true;
-                    for (int i = 1; i <= (int)positionsCount; i++)
+                    for (int i = 1; i <= positionsCount; i++)
                     {
-                        if (index - i >= FileFLS.flength || index - i < 6)
+                        if (index - i >= flength || index - i < 6)
                         {
                             minfo.error_string = "Wrong FLS file structure!";
                             return false;
                         }
-                        if (FileFLS.buffer[index - i] > positionsCount)
+                        if (buffer[index - i] > positionsCount)
                         {
                             found = false;
                             break;
@@ -274,7 +274,7 @@ namespace AYPlayer
                     }
                     if (found)
                     {
-                        compileAddress = (ushort)(index - (int)positionsCount - 1);
+                        compileAddress = (ushort)(index - positionsCount - 1);
                         break;
                     }
                 }
@@ -284,77 +284,77 @@ namespace AYPlayer
                 minfo.error_string = "Unable to find module compilation address!";
                 return false;
             }
-            FileFLS.addition = (ushort)(FileFLS.positions_ptr - compileAddress);
-            FileFLS.positions_ptr -= FileFLS.addition;
-            FileFLS.ornaments_ptr -= FileFLS.addition;
-            FileFLS.samples_ptr -= FileFLS.addition;
-            if ((int)FileFLS.positions_ptr >= FileFLS.flength || (int)FileFLS.ornaments_ptr >= FileFLS.flength || (int)FileFLS.samples_ptr >= FileFLS.flength)
+            addition = (ushort)(positions_ptr - compileAddress);
+            positions_ptr -= addition;
+            ornaments_ptr -= addition;
+            samples_ptr -= addition;
+            if (positions_ptr >= flength || ornaments_ptr >= flength || samples_ptr >= flength)
             {
                 minfo.error_string = "Wrong FLS file structure!";
                 return false;
             }
-            FileFLS.delay = FileFLS.buffer[FileFLS.positions_ptr++];
+            delay = buffer[positions_ptr++];
             output = new byte[4096];
-            FileFLS.DelayCounter = 1;
+            DelayCounter = 1;
             int frame = 0;
-            FileFLS.CurrentPosition = -1;
+            CurrentPosition = -1;
             minfo.loopFrame = 0;
             try
             {
                 while (true)
                 {
-                    FileFLS.regz[13] = byte.MaxValue;
-                    if ((FileFLS.DelayCounter -= 1) == 0)
+                    regz[13] = 0xFF;
+                    if ((DelayCounter -= 1) == 0)
                     {
-                        FileFLS.DelayCounter = FileFLS.delay;
-                        FileFLS.position += 1;
+                        DelayCounter = delay;
+                        position += 1;
                         if ((Channel_A.Note_Skip_Counter -= 1) < 0)
                         {
-                            if (FileFLS.CurrentPosition == -1 || FileFLS.buffer[(int)Channel_A.Address_In_Pattern] == byte.MaxValue)
+                            if (CurrentPosition == -1 || buffer[Channel_A.Address_In_Pattern] == 0xFF)
                             {
-                                FileFLS.position = 0;
-                                FileFLS.CurrentPosition++;
-                                if (FileFLS.CurrentPosition == (int)positionsCount)
+                                position = 0;
+                                CurrentPosition++;
+                                if (CurrentPosition == positionsCount)
                                 {
                                     break;
                                 }
-                                FileFLS.pattern = (byte)((int)FileFLS.buffer[(int)FileFLS.positions_ptr + FileFLS.CurrentPosition] - 1);
-                                int patternEntry = (int)FileFLS.patterns_ptr + (int)FileFLS.pattern * 6;
-                                Channel_A.Address_In_Pattern = BitConverter.ToUInt16(FileFLS.buffer, patternEntry);
-                                Channel_A.Address_In_Pattern -= FileFLS.addition;
-                                Channel_B.Address_In_Pattern = BitConverter.ToUInt16(FileFLS.buffer, patternEntry + 2);
-                                Channel_B.Address_In_Pattern -= FileFLS.addition;
-                                Channel_C.Address_In_Pattern = BitConverter.ToUInt16(FileFLS.buffer, patternEntry + 4);
-                                Channel_C.Address_In_Pattern -= FileFLS.addition;
+                                pattern = (byte)(buffer[positions_ptr + CurrentPosition] - 1);
+                                int patternEntry = patterns_ptr + pattern * 6;
+                                Channel_A.Address_In_Pattern = BitConverter.ToUInt16(buffer, patternEntry);
+                                Channel_A.Address_In_Pattern -= addition;
+                                Channel_B.Address_In_Pattern = BitConverter.ToUInt16(buffer, patternEntry + 2);
+                                Channel_B.Address_In_Pattern -= addition;
+                                Channel_C.Address_In_Pattern = BitConverter.ToUInt16(buffer, patternEntry + 4);
+                                Channel_C.Address_In_Pattern -= addition;
                             }
-                            this.FLS_PatternInterpreter(ref Channel_A);
+                            FLS_PatternInterpreter(ref Channel_A);
                         }
                         if ((Channel_B.Note_Skip_Counter -= 1) < 0)
                         {
-                            this.FLS_PatternInterpreter(ref Channel_B);
+                            FLS_PatternInterpreter(ref Channel_B);
                         }
                         if ((Channel_C.Note_Skip_Counter -= 1) < 0)
                         {
-                            this.FLS_PatternInterpreter(ref Channel_C);
+                            FLS_PatternInterpreter(ref Channel_C);
                         }
                     }
                     byte TempMixer = 0;
-                    this.FLS_GetRegisters(ref Channel_A, ref TempMixer);
-                    this.FLS_GetRegisters(ref Channel_B, ref TempMixer);
-                    this.FLS_GetRegisters(ref Channel_C, ref TempMixer);
-                    FileFLS.regz[0] = (byte)Channel_A.Ton;
-                    FileFLS.regz[1] = (byte)(Channel_A.Ton >> 8 & 15);
-                    FileFLS.regz[2] = (byte)Channel_B.Ton;
-                    FileFLS.regz[3] = (byte)(Channel_B.Ton >> 8 & 15);
-                    FileFLS.regz[4] = (byte)Channel_C.Ton;
-                    FileFLS.regz[5] = (byte)(Channel_C.Ton >> 8 & 15);
-                    FileFLS.regz[7] = TempMixer;
-                    FileFLS.regz[8] = Channel_A.Amplitude;
-                    FileFLS.regz[9] = Channel_B.Amplitude;
-                    FileFLS.regz[10] = Channel_C.Amplitude;
-                    FileFLS.regz[14] = FileFLS.pattern;
-                    FileFLS.regz[15] = FileFLS.position;
-                    FileFLS.regz.CopyTo(output, frame * 16);
+                    FLS_GetRegisters(ref Channel_A, ref TempMixer);
+                    FLS_GetRegisters(ref Channel_B, ref TempMixer);
+                    FLS_GetRegisters(ref Channel_C, ref TempMixer);
+                    regz[0] = (byte)Channel_A.Ton;
+                    regz[1] = (byte)(Channel_A.Ton >> 8 & 15);
+                    regz[2] = (byte)Channel_B.Ton;
+                    regz[3] = (byte)(Channel_B.Ton >> 8 & 15);
+                    regz[4] = (byte)Channel_C.Ton;
+                    regz[5] = (byte)(Channel_C.Ton >> 8 & 15);
+                    regz[7] = TempMixer;
+                    regz[8] = Channel_A.Amplitude;
+                    regz[9] = Channel_B.Amplitude;
+                    regz[10] = Channel_C.Amplitude;
+                    regz[14] = pattern;
+                    regz[15] = position;
+                    regz.CopyTo(output, frame * 16);
                     frame++;
                     if (frame * 16 % 4096 == 0)
                     {
@@ -364,22 +364,22 @@ namespace AYPlayer
             }
             catch (IndexOutOfRangeException)
             {
-                FileFLS.buffer = null;
+                buffer = null;
                 minfo.error_string = "Wrong FLS file structure!";
                 return false;
             }
             catch (ArgumentException)
             {
-                FileFLS.buffer = null;
+                buffer = null;
                 minfo.error_string = "Wrong FLS file structure!";
                 return false;
             }
-            FileFLS.buffer = null;
+            buffer = null;
             minfo.frameCount = frame;
             minfo.frate = 50;
-            uint freq = 3546900u;
+            uint freq = 3546900;
             minfo.chiptype = 22849;
-            minfo.freq = freq / 2u;
+            minfo.freq = freq / 2;
             minfo.filled = true;
             minfo.patterninfo = true;
             return true;

@@ -78,11 +78,11 @@ namespace AYPlayer
             ushort slideMode = 2;
             for (;;)
             {
-                var command = buffer[(int)chan.Address_In_Pattern];
+                var command = buffer[chan.Address_In_Pattern];
                 chan.Address_In_Pattern += 1;
                 if (command <= 31)
                 {
-                    chan.SamplePointer = BitConverter.ToUInt16(buffer, (int)sampless_ptr + (int)command * 2);
+                    chan.SamplePointer = BitConverter.ToUInt16(buffer, samples_ptr + command * 2);
                     chan.SamplePointer += 1;
                     chan.Loop_Sample_Position = buffer[chan.SamplePointer++];
                     chan.Sample_Length = (byte)(buffer[chan.SamplePointer++] + 1);
@@ -118,7 +118,7 @@ namespace AYPlayer
                 {
                     regz[13] = (byte)(command - 48);
                     chan.Envelope_Enabled = true;
-                    chan.Envelope = BitConverter.ToUInt16(buffer, (int)chan.Address_In_Pattern);
+                    chan.Envelope = BitConverter.ToUInt16(buffer, chan.Address_In_Pattern);
                     chan.Address_In_Pattern += 2;
                 }
                 else if (command == 63)
@@ -137,7 +137,7 @@ namespace AYPlayer
                     {
                         command -= 96;
                         chan.Previous_Note = chan.Note;
-                        chan.Note = (byte)((int)Transposition + (int)command);
+                        chan.Note = (byte)(Transposition + command);
                         chan.Sample_Enabled = true;
                         chan.Position_In_Sample = 0;
                         chan.Sample_Noise_Accumulator = 0;
@@ -162,7 +162,7 @@ namespace AYPlayer
                     if (command <= 236)
                     {
                         command -= 204;
-                        chan.OrnamentPointer = BitConverter.ToUInt16(buffer, (int)ornaments_ptr + (int)command * 2);
+                        chan.OrnamentPointer = BitConverter.ToUInt16(buffer, ornaments_ptr + command * 2);
                         chan.OrnamentPointer += 1;
                         chan.Loop_Ornament_Position = buffer[chan.OrnamentPointer++];
                         chan.Ornament_Length = (byte)(buffer[chan.OrnamentPointer++] + 1);
@@ -173,7 +173,7 @@ namespace AYPlayer
                     else if (command == 237)
                     {
                         slideMode = 1;
-                        chan.Ton_Slide_Step = BitConverter.ToUInt16(buffer, (int)chan.Address_In_Pattern);
+                        chan.Ton_Slide_Step = BitConverter.ToUInt16(buffer, chan.Address_In_Pattern);
                         chan.Address_In_Pattern += 2;
                     }
                     else if (command == 238)
@@ -193,7 +193,7 @@ namespace AYPlayer
             }
             if (slideMode == 0)
             {
-                chan.Current_Ton_Sliding = ST_Table[(int)chan.Previous_Note] - ST_Table[(int)chan.Note];
+                chan.Current_Ton_Sliding = ST_Table[chan.Previous_Note] - ST_Table[chan.Note];
                 if (chan.Current_Ton_Sliding < 0)
                 {
                     chan.Ton_Slide_Step = chan.Ton_Slide_Step1;
@@ -243,7 +243,7 @@ namespace AYPlayer
                 {
                     TempMixer |= 64;
                 }
-                var offset = (ushort)(chan.Ton_Accumulator + BitConverter.ToUInt16(buffer, (int)chan.SamplePointer + chan.Position_In_Sample * 5 + 1));
+                var offset = (ushort)(chan.Ton_Accumulator + BitConverter.ToUInt16(buffer, chan.SamplePointer + chan.Position_In_Sample * 5 + 1));
                 value = buffer[chan.SamplePointer + chan.Position_In_Sample * 5 + 2];
                 if ((sbyte)value < 0)
                 {
@@ -269,7 +269,7 @@ namespace AYPlayer
                         chan.Volume_Slide = 15;
                     }
                 }
-                sampleValue = (byte)((int)chan.Volume_Slide + ((int)value & 15));
+                sampleValue = (byte)(chan.Volume_Slide + (value & 15));
                 if ((sbyte)sampleValue < 0)
                 {
                     sampleValue = 0;
@@ -281,8 +281,8 @@ namespace AYPlayer
                 chan.Amplitude =
                     (byte)
                         Math.Round(
-                            ((int)chan.Volume * 17 +
-                             (int)(chan.Volume > 7 ? 1 : 0)) * (int)sampleValue / 256.0);
+                            (chan.Volume * 17 +
+                             (chan.Volume > 7 ? 1 : 0)) * sampleValue / 256.0);
                 offset = (ushort)(chan.Envelope_Accumulator + (sbyte)buffer[chan.SamplePointer + chan.Position_In_Sample * 5 + 4]);
                 if ((sbyte)value < 0)
                 {
@@ -310,7 +310,7 @@ namespace AYPlayer
             {
                 note = 95;
             }
-            chan.Ton = (ushort)(ST_Table[(int)note] + chan.Addition_To_Ton);
+            chan.Ton = (ushort)(ST_Table[note] + chan.Addition_To_Ton);
             chan.Current_Ton_Sliding += chan.Ton_Slide_Step;
             if ((chan.Ton_Slide_Direction == 1 && chan.Current_Ton_Sliding >= 0) ||
                 (chan.Ton_Slide_Direction == 2 && chan.Current_Ton_Sliding < 0))
@@ -367,11 +367,11 @@ namespace AYPlayer
             delay = buffer[69];
             var loopPosition = buffer[70];
             patterns_ptr = BitConverter.ToUInt16(buffer, 75);
-            sampless_ptr = 82;
+            samples_ptr = 82;
             ornaments_ptr = 146;
             var positions_ptr = 212;
             if ((patterns_ptr >= flength) ||
-                (BitConverter.ToUInt16(buffer, sampless_ptr) >= flength) ||
+                (BitConverter.ToUInt16(buffer, samples_ptr) >= flength) ||
                 (BitConverter.ToUInt16(buffer, ornaments_ptr) >= flength) ||
                 (BitConverter.ToUInt16(buffer, positions_ptr) >= flength))
             {
@@ -383,7 +383,7 @@ namespace AYPlayer
                 Channel_A.Volume = 15;
                 Channel_B.Volume = 15;
                 Channel_C.Volume = 15;
-                Channel_A.SamplePointer = BitConverter.ToUInt16(buffer, sampless_ptr);
+                Channel_A.SamplePointer = BitConverter.ToUInt16(buffer, samples_ptr);
                 Channel_A.SamplePointer += 1;
                 Channel_A.Loop_Sample_Position = buffer[Channel_A.SamplePointer++];
                 Channel_A.Sample_Length = (byte)(buffer[Channel_A.SamplePointer++] + 1);
@@ -412,12 +412,12 @@ namespace AYPlayer
                         if (--Channel_A.Note_Skip_Counter < 0)
                         {
                             if ((CurrentPosition == -1) || (position > 63) ||
-                                (buffer[Channel_A.Address_In_Pattern] == byte.MaxValue))
+                                (buffer[Channel_A.Address_In_Pattern] == 255))
                             {
                                 CurrentPosition += 1;
                                 position = 0;
                                 pattern = buffer[positions_ptr + CurrentPosition * 2];
-                                if (pattern == byte.MaxValue)
+                                if (pattern == 255)
                                 {
                                     break;
                                 }
@@ -426,9 +426,9 @@ namespace AYPlayer
                                     minfo.loopFrame = frame;
                                 }
                                 Transposition = (sbyte)buffer[positions_ptr + CurrentPosition * 2 + 1];
-                                Channel_A.Address_In_Pattern = BitConverter.ToUInt16(buffer, (int)(patterns_ptr + pattern * 6));
-                                Channel_B.Address_In_Pattern = BitConverter.ToUInt16(buffer, (int)(patterns_ptr + pattern * 6 + 2));
-                                Channel_C.Address_In_Pattern = BitConverter.ToUInt16(buffer, (int)(patterns_ptr + pattern * 6 + 4));
+                                Channel_A.Address_In_Pattern = BitConverter.ToUInt16(buffer, patterns_ptr + pattern * 6);
+                                Channel_B.Address_In_Pattern = BitConverter.ToUInt16(buffer, patterns_ptr + pattern * 6 + 2);
+                                Channel_C.Address_In_Pattern = BitConverter.ToUInt16(buffer, patterns_ptr + pattern * 6 + 4);
                             }
                             FTC_PatternInterpreter(ref Channel_A);
                         }
@@ -480,9 +480,9 @@ namespace AYPlayer
             buffer = null;
             minfo.frameCount = frame;
             minfo.frate = 50;
-            uint freq = 3546900u;
+            uint freq = 3546900;
             minfo.chiptype = 22849;
-            minfo.freq = freq / 2u;
+            minfo.freq = freq / 2;
             minfo.filled = true;
             minfo.patterninfo = true;
             return true;
@@ -502,7 +502,7 @@ namespace AYPlayer
 
         private static ushort ornaments_ptr;
 
-        private static ushort sampless_ptr;
+        private static ushort samples_ptr;
 
         private static sbyte Transposition;
 
