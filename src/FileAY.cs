@@ -248,17 +248,17 @@ namespace AYPlayer
                 br.Close();
 
                 // All register pairs start with the song's HReg:LReg value, as the file gives it.
-                ushort eight = (ushort)(SPoints[song].HReg << 8 | SPoints[song].LReg);
-                zx.BC = eight;
-                zx.DE = eight;
-                zx.HL = eight;
-                zx.IX = eight;
-                zx.IY = eight;
-                zx.AF = eight;
-                zx.BC1 = eight;
-                zx.DE1 = eight;
-                zx.HL1 = eight;
-                zx.AF1 = eight;
+                ushort pairValue = (ushort)(SPoints[song].HReg << 8 | SPoints[song].LReg);
+                zx.BC = pairValue;
+                zx.DE = pairValue;
+                zx.HL = pairValue;
+                zx.IX = pairValue;
+                zx.IY = pairValue;
+                zx.AF = pairValue;
+                zx.BC1 = pairValue;
+                zx.DE1 = pairValue;
+                zx.HL1 = pairValue;
+                zx.AF1 = pairValue;
                 zx.SP = SPoints[song].Stack;
 
 

@@ -266,7 +266,7 @@ private void FXM_PatternInterpreter(ref FXM_Channel_Parameters chan,int init_add
 		}
       	else Array.Resize<ushort>(ref chan.Stek,chan.Stek.Length-2);
 
-	continue;;		
+	continue;		
      }
    if(a ==0x84) 
     {

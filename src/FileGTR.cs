@@ -170,7 +170,7 @@ private void GTR_GetRegisters(ref GTR_Channel_Parameters chan, ref byte tempmixe
             if(chan.Envelope_Enabled==false)
                {
                 // The ornament is bypassed while an envelope is active.
-                o = (sbyte)buffer[chan.OrnamentPointer +(byte)(chan.Position_In_Ornament++)];
+                o = (sbyte)buffer[chan.OrnamentPointer + chan.Position_In_Ornament++];
                 a +=o;
                }
   
@@ -270,12 +270,11 @@ public bool read(ref BinaryReader br, ref byte[] output, ref MusicInfo minfo)
    samples_ptr = j;                              j += (15 * 2);
    ornaments_ptr = j;                        j += (16 * 2);
    patterns_ptr = j;                             j += 3 * 2 * 32;
-   // b1 is the length of the position list and pat_size is the loop position. The list follows the
-   // header.
-   byte b1 = buffer[j++];
-   byte pat_size =buffer[j++];
+   // The position list follows the header: its length, the loop position, then the entries.
+   byte positions_length = buffer[j++];
+   byte loop_position =buffer[j++];
    ushort ptrnpos = j;
-   if(flength <(295+b1) || gtrid_str != "GTR" || patterns_ptr >= flength || patterns_ptr >= flength||samples_ptr>=flength) 
+   if(flength <(295+positions_length) || gtrid_str != "GTR" || patterns_ptr >= flength||samples_ptr>=flength) 
        {
         minfo.error_string="Wrong GTR file structure!";
         return false;        
@@ -318,8 +317,8 @@ public bool read(ref BinaryReader br, ref byte[] output, ref MusicInfo minfo)
             	// marker in channel A. Only channel A's data drives the change.
             	if(CurrentPosition == -1 || position > 0x3F || buffer[chan1.Address_In_Pattern] == 0xFF)
     	    {
-    		if(++CurrentPosition >= b1) break;
-     		if(CurrentPosition == pat_size) minfo.loopFrame = frame_count;
+    		if(++CurrentPosition >= positions_length) break;
+     		if(CurrentPosition == loop_position) minfo.loopFrame = frame_count;
               // The position list holds pattern byte offsets with a stride of 6, so dividing by 6
               // gives the pattern number.
               ind = patterns_ptr + buffer[ptrnpos + CurrentPosition];

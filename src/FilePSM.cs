@@ -37,7 +37,7 @@ namespace AYPlayer {
     };
 
         private void PSM_PatternInterpreter(ref PSM_Channel_Parameters chan) {
-            int cout;
+            int count;
             Byte a;
             Byte b;
 
@@ -47,8 +47,8 @@ namespace AYPlayer {
                     chan.Address_In_Pattern = chan.RetAddress;
                 }
             }
-            cout = 100;
-            while ((--cout) > 0) {
+            count = 100;
+            while ((--count) > 0) {
                 b = buffer[chan.Address_In_Pattern++];
                 if (b < 0x60) {
                     if (chan.Note > 127) {
@@ -166,10 +166,10 @@ namespace AYPlayer {
             } else if (note > 95) {
                 note = 95;
             }
-            chan.Ton = (UInt16)PSM_Table[note];
+            chan.Ton = PSM_Table[note];
             a = (byte)(chan.SmpTick * 3);
             UInt16 SmpPtr = BitConverter.ToUInt16(buffer, samples_ptr + chan.Samp * 2);
-            b = (byte)buffer[SmpPtr + 2 + a];
+            b = buffer[SmpPtr + 2 + a];
             c = buffer[SmpPtr + 2 + a + 1];
             a = buffer[SmpPtr + 2 + a + 2];
             i = (UInt16)(((c & 0x07) << 8) + a);
@@ -177,7 +177,7 @@ namespace AYPlayer {
                 i = (UInt16)(i | 0xF800);
             }
             chan.DivShift = (UInt16)(chan.DivShift + i);
-            chan.Ton = (UInt16)(chan.Ton + (UInt16)(chan.DivShift));
+            chan.Ton = (UInt16)(chan.Ton + chan.DivShift);
             if ((Int16)chan.Ton < 0) {
                 chan.Ton = 0;
             } else if (chan.Ton >= 4096) {
@@ -260,25 +260,25 @@ namespace AYPlayer {
             //  Read PSM name of the song
 
             System.Text.Encoding enc = System.Text.Encoding.Default;
-            System.Text.StringBuilder sb8 = new System.Text.StringBuilder();
+            System.Text.StringBuilder name = new System.Text.StringBuilder();
             byte[] act = new byte[1];
             Byte j = 8;
             while ((j < flength) && ((act[0] = buffer[j]) > 0)) {
-                sb8.Append(enc.GetString(act));
+                name.Append(enc.GetString(act));
                 j += 1;
             }
 
-            if (sb8.ToString() != "psm1") {
-                minfo.Title = sb8.ToString();
+            if (name.ToString() != "psm1") {
+                minfo.Title = name.ToString();
             } else {
                 //Skip zero ending of the identifier string
                 j++;
-                sb8.Remove(0, sb8.Length);
+                name.Remove(0, name.Length);
                 while ((j < flength) && ((act[0] = buffer[j]) >= 32)) {
-                    sb8.Append(enc.GetString(act));
+                    name.Append(enc.GetString(act));
                     j += 1;
                 }
-                minfo.Title = sb8.ToString();
+                minfo.Title = name.ToString();
             }
 
             //  Allocate memory for output file
@@ -286,7 +286,7 @@ namespace AYPlayer {
 
             DelayCounter = 1;
 
-            int u = 0;
+            int frame = 0;
 
             if ((positions_ptr >= flength) || (ornaments_ptr >= flength)
                 || (patterns_ptr >= flength) || (samples_ptr >= flength)) {
@@ -326,7 +326,7 @@ namespace AYPlayer {
                             int LPtr = positions_ptr + CurrentPosition * 2;
                             if (buffer[LPtr] == 255) break;
                             if (CurrentPosition == LoopingPosition) {
-                                minfo.loopFrame = u;
+                                minfo.loopFrame = frame;
                             }
                             pattern = buffer[LPtr];
                             int DataAddress = patterns_ptr + buffer[LPtr++] * 7;
@@ -374,15 +374,15 @@ namespace AYPlayer {
                 regz[10] = ChanC.Amplitude;
                 regz[14] = pattern;
                 regz[15] = position;
-                regz.CopyTo(output, u * 16);
-                u++;
+                regz.CopyTo(output, frame * 16);
+                frame++;
 
-                if ((u * 16) % 4096 == 0) {
-                    Array.Resize(ref output, u * 16 + 4096);
+                if ((frame * 16) % 4096 == 0) {
+                    Array.Resize(ref output, frame * 16 + 4096);
                 }
             }
             buffer = null;
-            minfo.frameCount = u;
+            minfo.frameCount = frame;
             minfo.frate = 50;
             UInt32 clock = 3546900;
             minfo.chiptype = 0x5941;

@@ -60,7 +60,7 @@ namespace AYPlayer
                 Encoding enc = Encoding.Default;
                 // Read before the player is copied in. The player area starts at 0xF000, so this
                 // byte is not overwritten.
-                modules = (int)zx.memory[0x8064];
+                modules = zx.memory[0x8064];
                 
                 Resources.pt3player.CopyTo(zx.memory, 0xF000);
                 zx.memory[0xf00a] = 1;

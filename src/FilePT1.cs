@@ -149,7 +149,7 @@ namespace AYPlayer {
             output = new Byte[4096];
             DelayCounter = 1;
             CurrentPosition = -1;
-            int u = 0;
+            int frame = 0;
 
             if (flength < 100) {
                 minfo.error_string = "Wrong PT1 file!";
@@ -159,11 +159,11 @@ namespace AYPlayer {
             delay = buffer[0];
             positions = buffer[1];
             loop = buffer[2];
-            samples_ptr = (System.Convert.ToUInt16(3)); // +0
-            ornaments_ptr = (System.Convert.ToUInt16(35)); // +0
+            samples_ptr = 3;
+            ornaments_ptr = 35;
             patterns_ptr = BitConverter.ToUInt16(buffer, 67);
             minfo.Title = enc.GetString(buffer, 69, 30);
-            positions_ptr = (System.Convert.ToUInt16(99)); // +0
+            positions_ptr = 99;
 
             int i;
             for (i = 0; i < 32; i++) {
@@ -181,7 +181,7 @@ namespace AYPlayer {
             minfo.Title = rgx.Replace(minfo.Title, "");
             rgx = new Regex(@" {2,}");
             minfo.Title = rgx.Replace(minfo.Title, " ");
-            ChanA.OrnamentPointer = (ornaments_ptr);
+            ChanA.OrnamentPointer = ornaments_ptr;
             ChanA.Volume = 15;
             ChanB.OrnamentPointer = ChanA.OrnamentPointer;
             ChanB.Volume = 15;
@@ -207,7 +207,7 @@ namespace AYPlayer {
                                     break;
                                 }
                                 if (CurrentPosition == loop) {
-                                    minfo.loopFrame = u;
+                                    minfo.loopFrame = frame;
                                 }
                                 pattern = buffer[positions_ptr + CurrentPosition];
                                 ChanA.Address_In_Pattern = BitConverter.ToUInt16(buffer, patterns_ptr + pattern * 6);
@@ -239,15 +239,15 @@ namespace AYPlayer {
                     regz[4] = (Byte)ChanC.Ton;
                     regz[5] = (Byte)(ChanC.Ton >> 8 & 15);
                     regz[7] = TempMixer;
-                    regz[8] = (Byte)ChanA.Amplitude;
-                    regz[9] = (Byte)ChanB.Amplitude;
-                    regz[10] = (Byte)ChanC.Amplitude;
+                    regz[8] = ChanA.Amplitude;
+                    regz[9] = ChanB.Amplitude;
+                    regz[10] = ChanC.Amplitude;
                     regz[14] = pattern;
                     regz[15] = position;
-                    regz.CopyTo(output, u * 16);
-                    u++;
-                    if ((u * 16) % 4096 == 0) {
-                        Array.Resize(ref output, u * 16 + 4096);
+                    regz.CopyTo(output, frame * 16);
+                    frame++;
+                    if ((frame * 16) % 4096 == 0) {
+                        Array.Resize(ref output, frame * 16 + 4096);
                     }
                 }
             } catch (IndexOutOfRangeException) {
@@ -258,11 +258,11 @@ namespace AYPlayer {
                 return false;
             }
             buffer = null;
-            minfo.frameCount = u;
+            minfo.frameCount = frame;
             minfo.frate = 50;
             UInt32 clock = 3546900;
             minfo.chiptype = 0x5941;
-            minfo.freq = (clock >> 1);
+            minfo.freq = clock >> 1;
             minfo.filled = true;
             minfo.patterninfo = true;
             return true;

@@ -304,7 +304,7 @@ namespace AYPlayer
             {
                 UInt32 clock = 3546900;
                 minfo.chiptype = 22849;
-                minfo.freq = (UInt32)(clock / 2);
+                minfo.freq = clock / 2;
             }
             minfo.filled = true;
             minfo.patterninfo = true;

@@ -100,7 +100,7 @@ namespace AYPlayer
                     if (d != 0xC0)
                     {
                         regz[13] = (Byte)(d - 0xC0);
-                        regz[11] = (Byte)(buffer[chan.Address_In_Pattern++]);
+                        regz[11] = buffer[chan.Address_In_Pattern++];
                     }
                     chan.Envelope_Enabled = true;
                     chan.Loop_Ornament_Position = 0;
@@ -156,7 +156,7 @@ namespace AYPlayer
                     chan.Amplitude = 0;
 
                 if (((c & 1) == 1) && (chan.Envelope_Enabled))
-                    chan.Amplitude |= (byte)16;
+                    chan.Amplitude |= 16;
                 tempmixer |= (byte)((b >> 1) & 72);
                 if ((b & 128) == 0)
                     regz[6] = (Byte)((c >> 1) & 31);
@@ -201,7 +201,7 @@ namespace AYPlayer
                 return (false);
             }
 
-            int j = 0;
+            int frame = 0;
             try
             {
                 Byte Delay = buffer[0];
@@ -274,7 +274,7 @@ namespace AYPlayer
                                     STP_Channel_C.Sample_Length = STP_Channel_A.Sample_Length;
                                 }
                                 CurrentPosition++;
-                                if (CurrentPosition == pos_repetition) minfo.loopFrame = j;
+                                if (CurrentPosition == pos_repetition) minfo.loopFrame = frame;
                                 if (CurrentPosition >= pos_list_length) break;
                                 ind = patterns_ptr + buffer[pos_list + CurrentPosition * 2];
                                 pattern = (Byte)(buffer[pos_list + CurrentPosition * 2] / 6);
@@ -311,10 +311,10 @@ namespace AYPlayer
                     regz[10] = STP_Channel_C.Amplitude;
                     regz[14] = pattern;
                     regz[15] = position;
-                    regz.CopyTo(output, j * 16);
-                    j++;
-                    if ((j * 16) % 4096 == 0)
-                        Array.Resize(ref output, (j * 16 + 4096));
+                    regz.CopyTo(output, frame * 16);
+                    frame++;
+                    if ((frame * 16) % 4096 == 0)
+                        Array.Resize(ref output, (frame * 16 + 4096));
                 }
             }
             catch (IndexOutOfRangeException)
@@ -329,16 +329,16 @@ namespace AYPlayer
             }
             buffer = null;
 
-            if (minfo.loopFrame > j * 4 / 5)
+            if (minfo.loopFrame > frame * 4 / 5)
             {
                 minfo.loopFrame = 0;
             }
-            minfo.frameCount = j;
+            minfo.frameCount = frame;
             minfo.frate = 50;
             {
                 UInt32 clock = 3546900;
                 minfo.chiptype = 22849;
-                minfo.freq = (UInt32)(clock / 2);
+                minfo.freq = clock / 2;
             }
             minfo.filled = true;
             minfo.patterninfo = true;

@@ -13,7 +13,7 @@ namespace AYPlayer
             try
             {
                 int fileSize = (int)br.BaseStream.Length;
-                minfo.chiptype = (uint)br.ReadUInt16();
+                minfo.chiptype = br.ReadUInt16();
                 if ((minfo.chiptype != 0x5941) && (minfo.chiptype != 0x4D59) && //AY Or YM
                         (minfo.chiptype != 0x7961) && (minfo.chiptype != 0x6D79))    //ay Or ym
                 {
@@ -21,15 +21,14 @@ namespace AYPlayer
                     br.Close();
                     return (false);
                 }
-                minfo.stereo = (Byte)br.ReadByte(); //Stereo
+                minfo.stereo = br.ReadByte(); //Stereo
                 minfo.stereo &= 7;
-                UInt16 loopframe = (UInt16)br.ReadUInt16(); //Loop
-                minfo.loopFrame = loopframe;
+                minfo.loopFrame = br.ReadUInt16(); //Loop
                 minfo.freq = br.ReadUInt32(); //Clock
-                minfo.frate = (Byte)br.ReadByte(); //Frame Rate
+                minfo.frate = br.ReadByte(); //Frame Rate
                 if ((minfo.chiptype == 0x7961) || (minfo.chiptype == 0x6D79))    //ay Or ym
-                    minfo.year = (UInt16)br.ReadUInt16();
-                UInt32 dataFileSize = (UInt32)br.ReadUInt32(); //DataFileSize
+                    minfo.year = br.ReadUInt16();
+                UInt32 dataFileSize = br.ReadUInt32(); //DataFileSize
                 if (dataFileSize / 14 > int.MaxValue / 16)
                 {
                     minfo.error_string = "Wrong VTX file!";
@@ -47,8 +46,7 @@ namespace AYPlayer
                 }
 
                 int dataSize = (int)(fileSize - br.BaseStream.Position);
-                byte[] frames = new Byte[dataSize];
-                frames = br.ReadBytes(dataSize);
+                byte[] frames = br.ReadBytes(dataSize);
                 br.Close();
 
                 minfo.frameCount = (int)dataFileSize / 14;
@@ -83,18 +81,15 @@ namespace AYPlayer
         private byte[] ReadAllFrames(MemoryStream reader, int frameCount, int framesize)
         {
             var len = 16 * frameCount;
-            var frames = len / 16;
-            var tmp = new byte[len];
             var lframes = new byte[len];
 
-            tmp = reader.ReadBytes(reader.Position, len);
+            var tmp = reader.ReadBytes(reader.Position, len);
             for (var i = 0; i < framesize; i++)
             {
-                var i2 = frames * i;
-                for (var j = 0; j < frames; j++)
+                var i2 = frameCount * i;
+                for (var j = 0; j < frameCount; j++)
                 {
-                    var b = tmp[j + i2];
-                    lframes[16 * j + i] = b;
+                    lframes[16 * j + i] = tmp[j + i2];
                 }
             }
             return lframes;

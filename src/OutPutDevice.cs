@@ -211,7 +211,7 @@ namespace AYPlayer
                         }
 
                         prov.frame_rate = mi.frate;
-                        // reset runs before the frame is restored at 212, so it cannot clear the
+                        // reset runs before the frame is restored below, so it cannot clear the
                         // resume position.
                         prov.reset();
                         prov.output = output;

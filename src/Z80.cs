@@ -234,7 +234,6 @@ public class Z80
             // The block lasts for exactly one instruction. Only EI, DI and the prefix fall-through
             // cases set it again.
             INTblocked=false;
-            byte i;
             ushort c;
             // Fetch the opcode and advance PC at once. Every case then reads its operands from
             // memory[PC] and expects PC to already point past the opcode.
@@ -2220,7 +2219,7 @@ public class Z80
                 case 221:                   // DD Prefix
                     // The byte after DD selects the operation. Opcodes not listed fall to default,
                     // which charges 4 T-states and leaves the byte consumed.
-                    switch(i=memory[PC++])
+                    switch(memory[PC++])
                     {
                         case 9:                     // ADD IX,BC
                             cycle+=15;
@@ -2582,7 +2581,7 @@ public class Z80
                             // In the DDCB form the displacement comes before the sub-opcode. Both
                             // are read here, and the address is kept in tmp1 for every case below.
                             tmp1=(ushort)((IXH<<8)+IXL+(sbyte)memory[PC++]);
-                            switch(i=memory[PC++])
+                            switch(memory[PC++])
                             {
                                 // These register forms read (IX+d), apply the operation, and write
                                 // the result both to memory and to the named register.
@@ -3844,7 +3843,7 @@ public class Z80
                     }
                     break;
                 case 237:                   // ED Prefix
-                    switch(i=memory[PC++])
+                    switch(memory[PC++])
                     {
                         case 0x40:                        // IN B,(C)
                             cycle+=12;
@@ -4362,7 +4361,7 @@ public class Z80
                     }
                     break;
                 case 253:                   // FD Prefix
-                    switch(i=memory[PC++])
+                    switch(memory[PC++])
                     {
                         case 9:                     // ADD IY,BC
                             cycle+=15;
@@ -4719,7 +4718,7 @@ public class Z80
                             // In the FDCB form the displacement comes first. The address is kept
                             // in the local c for every sub-case.
                             c=(ushort)(IY+(sbyte)memory[PC++]);
-                            switch(i=memory[PC++])
+                            switch(memory[PC++])
                             {
                                 case 0:                        // RLC B,(IY+dd)
                                     cycle+=23;
@@ -6399,7 +6398,7 @@ public class Z80
             // control write of 0 while nothing is armed leaves CPCswitch at 0 and does nothing.
             if(CPCswitch==0)
             {
-                CPCswitch=(byte)tmp;
+                CPCswitch=tmp;
             }
             else
             {
